@@ -82,6 +82,8 @@ internal static class RdMedia
   }
 
   static readonly object wLock = new object();
+  // Lets one Send run at a time, so a slow Send is neither doubled nor overtaken by the next.
+  static readonly object wSendLock = new object();
   static GlobalSystemMediaTransportControlsSessionManager wMgr;
   static GlobalSystemMediaTransportControlsSession wCur;
   static Timer wTimer;
@@ -200,7 +202,7 @@ internal static class RdMedia
   {
     wMgr = GlobalSystemMediaTransportControlsSessionManager.RequestAsync().AsTask().Result;
     // Created with an infinite due time, so it fires only when Kick arms it.
-    wTimer = new Timer( _ => Send(), null, Timeout.Infinite, Timeout.Infinite );
+    wTimer = new Timer( _ => { lock( wSendLock ) { Send(); } }, null, Timeout.Infinite, Timeout.Infinite );
     wMgr.SessionsChanged += ( a, b ) => Hook();
     Hook();
     // Re-runs Hook every 30 s to catch sessions that appear without a SessionsChanged event. Hook
